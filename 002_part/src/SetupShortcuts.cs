@@ -526,4 +526,12 @@ internal static partial class SetupShortcuts {
     void Resolve(IntPtr window, UInt32 flags);
     void SetPath([MarshalAs(UnmanagedType.LPWStr)] String path);
   }
+
+  /// <summary>
+  /// The shell's ShellLink COM class. Creating it makes the shell's object, which is then used
+  /// through the interfaces above.
+  /// </summary>
+  [ComImport]
+  [Guid("00021401-0000-0000-C000-000000000046")]
+  private class CLSID_ShellLink {}
 }
