@@ -154,4 +154,10 @@ static partial class UninstallShortcuts {
             }
         }
     }
+
+    /// <summary>
+    /// The shell's ShellLink COM class, used through the two interfaces above.
+    /// </summary>
+    [ComImport, Guid("00021401-0000-0000-C000-000000000046")]
+    class ShellLink { }
 }
