@@ -79,7 +79,7 @@ internal sealed class WindowsUpdatePreparingForm : Form {
         Controls.AddRange(new Control[] { first, second, third });
         LayoutDpi(); CentreOnSavedScreen();
         animation.Tick += delegate { Invalidate(progressLine); };
-        Activated += delegate { WindowsFirstWindow.StopFlashing(this); };
+        Activated += delegate { SetupFirstWindow.StopFlashing(this); };
         // The user cannot close the window until Complete sets the flag, so Complete must set it
         // before calling Close.
         FormClosing += delegate(object s, FormClosingEventArgs e) { if (!complete) e.Cancel = true; };
@@ -207,7 +207,7 @@ internal sealed class WindowsUpdatePreparingForm : Form {
     }
     protected override void OnShown(EventArgs e) {
         // The guard keeps the clock and timer from restarting if Shown fires again.
-        if (!firstShown) { firstShown = true; clock.Restart(); animation.Start(); WindowsFirstWindow.ShowOnce(this); }
+        if (!firstShown) { firstShown = true; clock.Restart(); animation.Start(); SetupFirstWindow.ShowOnce(this); }
         base.OnShown(e);
     }
     /// <summary>

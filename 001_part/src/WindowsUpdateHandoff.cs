@@ -416,7 +416,7 @@ internal static class WindowsUpdateHandoff
         char[] buffer = new char[512];
         while (await reader.ReadAsync(buffer, 0, buffer.Length) != 0) { }
     }
-    static ProcessStartInfo UpdateProcess(string version, string node)
+    internal static ProcessStartInfo UpdateProcess(string version, string node)
     {
         ProcessStartInfo info = new ProcessStartInfo(node, "\"" + Path.Combine(version, "app", "host", "v02-update-cli.cjs") + "\"")
         { WorkingDirectory = version, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = new UTF8Encoding(false, true), StandardErrorEncoding = Encoding.UTF8 };
