@@ -79,7 +79,7 @@ internal static class WindowsEntry {
                     log.Record("existing-window", "V02_WINDOWS_ALREADY_RUNNING");
                     return 0;
                 }
-                return Start(capsule, config, (string)program["programRoot"], log, launched);
+                return Start(capsule, config, log, launched);
             } catch (WindowsStaleStartDeclined) {
                 return 0;
             } catch (Exception error) {
@@ -98,9 +98,9 @@ internal static class WindowsEntry {
         }
     }
 
-    static int Start(string capsule, Dictionary<string, object> config, string programRoot, WindowsRecoveryLog log, Stopwatch launched) {
+    static int Start(string capsule, Dictionary<string, object> config, WindowsRecoveryLog log, Stopwatch launched) {
         var program = (Dictionary<string, object>)config["program"];
-        string parent = (string)program["allowedInstallParent"], window = Path.Combine(parent, "window");
+        string parent = (string)program["allowedInstallParent"], programRoot = (string)program["programRoot"], window = Path.Combine(parent, "window");
         string version = Path.Combine(programRoot, "versions", (string)program["expectedManifestSha256"]);
         string node = Path.Combine(version, "runtime", "node.exe"), script = Path.Combine(version, "app", "host", "v02-windows-desktop-cli.cjs");
         if (WindowsUpdateHandoff.InProgress(capsule)) throw new InvalidOperationException("V02_UPDATE_ALREADY_APPLYING");
