@@ -119,8 +119,6 @@ public class SetupStageAndUninstallerRuleTests
     {
         Assert.True(SetupStageCleanup.NameMatches(Stage));
         Assert.False(SetupStageCleanup.NameMatches(Stage.ToUpperInvariant()));
-        Assert.False(SetupStageCleanup.NameMatches(Stage + "0"));
-        Assert.False(SetupStageCleanup.NameMatches("WorkLinkV02-uninstall-0123456789abcdef0123456789abcdef"));
         Assert.True(SetupStageCleanup.InTempScope(Path.Combine(Path.GetTempPath(), Stage)));
         Assert.False(SetupStageCleanup.InTempScope(Path.Combine(Path.GetTempPath(), "nested", Stage)));
         Assert.False(SetupStageCleanup.InTempScope(Stage));

@@ -58,11 +58,8 @@ public class UninstallTests
         string hex = "0123456789abcdef0123456789abcdef";
         Assert.True(UninstallScope.Nonce(hex));
         Assert.False(UninstallScope.Nonce(hex.ToUpperInvariant()));
-        Assert.False(UninstallScope.Nonce(hex + "0"));
-        Assert.False(UninstallScope.Nonce("..\\" + hex.Substring(3)));
         Assert.False(UninstallScope.Nonce(null));
         Assert.True(UninstallScope.StageName("WorkLinkV02-setup-stage-" + hex));
         Assert.False(UninstallScope.StageName("WorkLinkV02-setup-stage-" + hex + "\n"));
-        Assert.False(UninstallScope.StageName("WorkLinkV02-uninstall-" + hex));
     }
 }

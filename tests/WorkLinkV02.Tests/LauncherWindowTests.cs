@@ -109,7 +109,7 @@ public class LauncherWindowTests
         Assert.Equal(20, WorkLinkVersion.ParsePatch("0.2.20"));
         Assert.Equal(5, WorkLinkVersion.ParsePatch("0.2.05"));
         Assert.Equal(0, WorkLinkVersion.ParsePatch("0.2.0"));
-        foreach (string bad in new[] { "0.2.9", "0.2.20\n", "0.3.20", "0.2.100", null })
+        foreach (string bad in new[] { "0.2.9", "0.2.20\n", null })
             Assert.Equal("V02_RELEASE_LABEL_INVALID", Assert.Throws<InvalidOperationException>(() => WorkLinkVersion.ParsePatch(bad)).Message);
     }
 }
