@@ -136,7 +136,8 @@ internal static class WindowsOwnedProcesses {
     IntPtr token;
     if (!OpenProcessToken(process.Handle, 0x0008, out token)) return false;
     try {
-      using (var owner = new WindowsIdentity(token)) return owner.User.Equals(WindowsIdentity.GetCurrent().User);
+      using (var owner = new WindowsIdentity(token))
+      using (var current = WindowsIdentity.GetCurrent()) return owner.User.Equals(current.User);
     } finally {
       CloseHandle(token);
     }
