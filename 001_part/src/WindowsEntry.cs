@@ -52,8 +52,9 @@ internal static class WindowsEntry {
         NoLinks(path);
         var security = new DirectorySecurity();
         security.SetAccessRuleProtection(true, false);
-        security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl,
-            InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
+        using (var current = WindowsIdentity.GetCurrent())
+            security.AddAccessRule(new FileSystemAccessRule(current.User, FileSystemRights.FullControl,
+                InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
         Directory.CreateDirectory(path, security);
         NoLinks(path);
     }
