@@ -429,13 +429,13 @@ internal static class WebViewRuntimeLocator
             using (var certificate = new System.Security.Cryptography.X509Certificates.X509Certificate2(
                 System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(file)))
             {
-                string issuer = certificate.Subject;
-                if (string.Equals(issuer, "CN=Microsoft Corporation, O=Microsoft Corporation, L=Redmond, S=Washington, C=US", StringComparison.Ordinal))
+                string subjectName = certificate.Subject;
+                if (string.Equals(subjectName, "CN=Microsoft Corporation, O=Microsoft Corporation, L=Redmond, S=Washington, C=US", StringComparison.Ordinal))
                     return true;
                 string name = Path.GetFileName(file);
                 if (Array.IndexOf(new[] {"concrt140.dll", "msvcp140_codecvt_ids.dll", "msvcp140.dll", "vccorlib140.dll", "vcruntime140_1.dll", "vcruntime140.dll"}, name) >= 0)
-                    return string.Equals(issuer, "CN=Microsoft Windows Software Compatibility Publisher, O=Microsoft Corporation, L=Redmond, S=Washington, C=US", StringComparison.Ordinal);
-                return name == "prefs_enclave_x64.dll" && string.Equals(issuer, "CN=Microsoft Corp Enclave Signer, O=Microsoft Corporation, L=Redmond, S=Washington, C=US", StringComparison.Ordinal);
+                    return string.Equals(subjectName, "CN=Microsoft Windows Software Compatibility Publisher, O=Microsoft Corporation, L=Redmond, S=Washington, C=US", StringComparison.Ordinal);
+                return name == "prefs_enclave_x64.dll" && string.Equals(subjectName, "CN=Microsoft Corp Enclave Signer, O=Microsoft Corporation, L=Redmond, S=Washington, C=US", StringComparison.Ordinal);
             }
         }
         catch (System.Security.Cryptography.CryptographicException) { return false; }
