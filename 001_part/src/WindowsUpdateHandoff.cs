@@ -58,19 +58,19 @@ internal static class WindowsUpdateHandoff
             // whether or not it passed, so each ticket is spent after one try.
             File.Move(published, used);
             Dictionary<string, object> ticket = ReadSmall(used, 1024);
-            object value, value2, value3, value4, value5;
+            object format, installation, attemptId, createdAt, expiresAt;
             DateTime issued, expires;
             DateTimeStyles styles = DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal;
             // The ticket must have exactly these five keys. Its installation hash must equal the
             // pipe-name suffix for this install root, and issued <= now < expires. Its lifetime
             // must be exactly 1,200,000 ms (20 minutes).
             return ticket != null && ticket.Count == 5 &&
-                ticket.TryGetValue("format", out value) && Equals(value, "worklink-v02-update-launch-ticket-v1") &&
-                ticket.TryGetValue("installationSha256", out value2) && Equals(value2, PipeName(parent).Substring(@"\\.\pipe\WorkLinkV02.update.".Length)) &&
-                ticket.TryGetValue("attemptId", out value3) && value3 is string && Regex.IsMatch((string)value3, @"\A[a-f0-9]{32}\z") &&
-                ticket.TryGetValue("createdAt", out value4) && ticket.TryGetValue("expiresAt", out value5) && value4 is string && value5 is string &&
-                DateTime.TryParseExact((string)value4, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture, styles, out issued) &&
-                DateTime.TryParseExact((string)value5, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture, styles, out expires) &&
+                ticket.TryGetValue("format", out format) && Equals(format, "worklink-v02-update-launch-ticket-v1") &&
+                ticket.TryGetValue("installationSha256", out installation) && Equals(installation, PipeName(parent).Substring(@"\\.\pipe\WorkLinkV02.update.".Length)) &&
+                ticket.TryGetValue("attemptId", out attemptId) && attemptId is string && Regex.IsMatch((string)attemptId, @"\A[a-f0-9]{32}\z") &&
+                ticket.TryGetValue("createdAt", out createdAt) && ticket.TryGetValue("expiresAt", out expiresAt) && createdAt is string && expiresAt is string &&
+                DateTime.TryParseExact((string)createdAt, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture, styles, out issued) &&
+                DateTime.TryParseExact((string)expiresAt, "yyyy-MM-dd'T'HH:mm:ss.fff'Z'", System.Globalization.CultureInfo.InvariantCulture, styles, out expires) &&
                 issued <= now.ToUniversalTime() && expires > now.ToUniversalTime() && (expires - issued).TotalMilliseconds == 1200000;
         }
         catch { return false; }
