@@ -174,7 +174,7 @@ internal static class WindowsUpdateHandoff
             object phase, version, receivedValue, totalValue;
             if (!Equals(type, "update-startup-progress") || reply.Count != 6 || code != null || !reply.TryGetValue("phase", out phase) || !(phase is string) ||
                 Array.IndexOf(new string[] { "checking", "downloading", "verifying", "installing" }, (string)phase) < 0 ||
-                !reply.TryGetValue("displayVersion", out version) || (version != null && (!(version is string) || WorkLinkVersion.ParsePatch((string)version) <= WorkLinkVersion.ParsePatch("0.2.20"))) ||
+                !reply.TryGetValue("displayVersion", out version) || (version != null && (!(version is string) || WorkLinkVersion.ParsePatch((string)version) <= WorkLinkVersion.ParsePatch(WorkLinkVersion.DisplayVersion))) ||
                 !reply.TryGetValue("receivedBytes", out receivedValue) || !Integer(receivedValue, 0, 536870912) ||
                 !reply.TryGetValue("totalBytes", out totalValue) || !Integer(totalValue, Convert.ToInt64(receivedValue), 536870912)) return false;
             // Every phase after "checking" must name a version newer than 0.2.20 and report a
@@ -274,7 +274,7 @@ internal static class WindowsUpdateHandoff
                 string file = Path.Combine(parent, "updates", "state.json");
                 Dictionary<string, object> state;
                 try { state = ReadSmall(file, 65536); }
-                catch (FileNotFoundException) { if (!interrupted) return; state = new Dictionary<string, object> { { "format", "worklink-v02-update-state-v1" }, { "highWater", new { policySequence = 0, envelopeSha256 = (string)null, keysetVersion = 0, releaseSequence = WorkLinkVersion.ParsePatch("0.2.20"), releaseArtifactSha256 = (string)null } }, { "phase", "idle" }, { "ready", null }, { "deferredUntil", null }, { "lastCheck", null }, { "failures", new object[0] }, { "lastApply", null } }; }
+                catch (FileNotFoundException) { if (!interrupted) return; state = new Dictionary<string, object> { { "format", "worklink-v02-update-state-v1" }, { "highWater", new { policySequence = 0, envelopeSha256 = (string)null, keysetVersion = 0, releaseSequence = WorkLinkVersion.ParsePatch(WorkLinkVersion.DisplayVersion), releaseArtifactSha256 = (string)null } }, { "phase", "idle" }, { "ready", null }, { "deferredUntil", null }, { "lastCheck", null }, { "failures", new object[0] }, { "lastApply", null } }; }
                 object format, phase;
                 if (state == null || !state.TryGetValue("format", out format) || !Equals(format, "worklink-v02-update-state-v1") || !state.TryGetValue("phase", out phase)) return;
                 // Without an interruption, only a stuck "downloading" or "applying" phase is

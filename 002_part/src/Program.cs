@@ -11,7 +11,7 @@ internal sealed class SetupForm : Form
     bool installing, finished;
     public SetupForm()
     {
-        Text = "소개노트 v0.2.20 설치"; ClientSize = new System.Drawing.Size(470, 200); StartPosition = FormStartPosition.CenterScreen;
+        Text = WorkLinkVersion.SetupTitle; ClientSize = new System.Drawing.Size(470, 200); StartPosition = FormStartPosition.CenterScreen;
         Controls.Add(status); Controls.Add(install);
         try { Icon = System.Drawing.Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
         // Closing is blocked while installing is true.
