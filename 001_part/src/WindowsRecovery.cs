@@ -19,7 +19,6 @@ sealed class WindowsRecoveryLog {
         if (action != "failure" && action != "retry" && action != "forced-stop" && action != "stale-stop"
             && action != "clean-stop" && action != "existing-window" && action != "shutdown-wait"
             && action != "update-in-progress" && action != "update-disabled") action = "failure";
-        string archive;
         // The lock keeps rotation and append on this instance from interleaving.
         lock (gate) {
             // Any I/O failure is swallowed, so logging never throws to the caller.
@@ -29,7 +28,7 @@ sealed class WindowsRecoveryLog {
                 // most two files remain. The check runs before the append, so a file can pass the
                 // cap by one line.
                 if (File.Exists(FilePath) && new FileInfo(FilePath).Length >= 262144L) {
-                    archive = FilePath + ".previous";
+                    string archive = FilePath + ".previous";
                     WindowsEntry.NoLinks(archive);
                     File.Copy(FilePath, archive, true); File.WriteAllText(FilePath, "", new UTF8Encoding(false));
                 }

@@ -422,8 +422,7 @@ internal static class WindowsUpdateHandoff
         { WorkingDirectory = version, UseShellExecute = false, CreateNoWindow = true, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = new UTF8Encoding(false, true), StandardErrorEncoding = Encoding.UTF8 };
         // The child sees only the listed variables plus a PATH limited to System32.
         info.EnvironmentVariables.Clear();
-        string[] names = new string[] { "SystemRoot", "SystemDrive", "TEMP", "TMP", "LOCALAPPDATA", "USERPROFILE", "ProgramData" };
-        foreach (string name in names)
+        foreach (string name in new string[] { "SystemRoot", "SystemDrive", "TEMP", "TMP", "LOCALAPPDATA", "USERPROFILE", "ProgramData" })
         {
             string value = Environment.GetEnvironmentVariable(name);
             if (value != null) info.EnvironmentVariables[name] = value;
