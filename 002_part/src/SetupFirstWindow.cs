@@ -31,7 +31,7 @@ internal static class SetupFirstWindow {
     if (!window.IsHandleCreated) return;
     try {
       FlashInfo information = new FlashInfo {
-        Size = UInt32.Parse(Marshal.SizeOf(typeof(FlashInfo)).ToString()),
+        Size = (UInt32)Marshal.SizeOf(typeof(FlashInfo)),
         Window = window.Handle,
         Flags = 0
       };
@@ -53,7 +53,7 @@ internal static class SetupFirstWindow {
     try {
       if (GetForegroundWindow() != window.Handle) {
         FlashInfo information = new FlashInfo {
-          Size = UInt32.Parse(Marshal.SizeOf(typeof(FlashInfo)).ToString()),
+          Size = (UInt32)Marshal.SizeOf(typeof(FlashInfo)),
           Window = window.Handle,
           Flags = 2,
           Count = 3
