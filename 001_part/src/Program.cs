@@ -197,7 +197,7 @@ internal sealed class WindowsUpdatePreparingForm : Form {
         // GetDpiForWindow is missing on older Windows. The call then throws and the DPI of the
         // saved screen is kept.
         try { dpi = (int)GetDpiForWindow(Handle); } catch { }
-        int dark = 2; try { DwmSetWindowAttribute(Handle, 33, ref dark, 4); } catch { }
+        int roundCorners = 2; try { DwmSetWindowAttribute(Handle, 33, ref roundCorners, 4); } catch { }
     }
     protected override void OnLoad(EventArgs e) {
         // This lays out again here because OnHandleCreated may have replaced the DPI after the

@@ -134,7 +134,7 @@ internal sealed class SetupUpdateForm : Form
  /// The window's own DPI replaces the screen DPI read in the constructor. OnLoad lays out again
  /// with it. A failed call in either try leaves the earlier value in place.
  /// </summary>
- protected override void OnHandleCreated(EventArgs e){base.OnHandleCreated(e);try{dpi=(int)GetDpiForWindow(Handle);}catch{}int millisecondContribution=2;try{DwmSetWindowAttribute(Handle,33,ref millisecondContribution,4);}catch{}}
+ protected override void OnHandleCreated(EventArgs e){base.OnHandleCreated(e);try{dpi=(int)GetDpiForWindow(Handle);}catch{}int roundCorners=2;try{DwmSetWindowAttribute(Handle,33,ref roundCorners,4);}catch{}}
  protected override void OnLoad(EventArgs e){LayoutDpi();base.OnLoad(e);}
  /// <summary>
  /// The animation and first-window handling start on the first Shown only.
