@@ -258,7 +258,7 @@ internal static class UninstallFileTree
     internal static Outcome RemoveTempCopy(UninstallScope scope, string folder, string nonce)
     {
         // Only the uninstaller path inside the folder is checked, but the whole folder is removed.
-        if (!scope.IsTempCopy(Path.Combine(folder, "WorkLinkV02-Uninstall.exe"), nonce)) return Outcome.Refused;
+        if (!scope.IsTempCopy(Path.Combine(folder, UninstallScope.ExeName), nonce)) return Outcome.Refused;
         return RemoveExact(folder);
     }
 

@@ -16,14 +16,14 @@ internal static class WorkLinkUninstallRegistration
     internal static void InstallUninstaller(string parent, Stream source, string expectedHash)
     {
         parent = UninstallScope.FullPath(parent);
-        InstallFile(Path.Combine(parent, "program", "WorkLinkV02-Uninstall.exe"), source, expectedHash);
+        InstallFile(Path.Combine(parent, "program", UninstallScope.ExeName), source, expectedHash);
     }
 
     internal static void InstallUninstallerCopy(UninstallScope scope, string nonce, Stream source, string expectedHash)
     {
         // The nonce becomes a path component, so it is validated before Combine.
         if (!UninstallScope.Nonce(nonce)) throw new InvalidOperationException("V02_UNINSTALL_NONCE_REJECTED");
-        InstallFile(Path.Combine(scope.TempRoot, "WorkLinkV02-uninstall-" + nonce, "WorkLinkV02-Uninstall.exe"), source, expectedHash);
+        InstallFile(Path.Combine(scope.TempRoot, "WorkLinkV02-uninstall-" + nonce, UninstallScope.ExeName), source, expectedHash);
     }
 
     private static void InstallFile(string file, Stream source, string expectedHash)

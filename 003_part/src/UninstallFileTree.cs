@@ -225,7 +225,7 @@ static class UninstallFileTree {
     }
 
     internal static Outcome RemoveTempCopy(UninstallScope scope, string folder, string nonce) {
-        if (!scope.IsTempCopy(Path.Combine(folder, "WorkLinkV02-Uninstall.exe"), nonce)) {
+        if (!scope.IsTempCopy(Path.Combine(folder, UninstallScope.ExeName), nonce)) {
             return Outcome.Refused;
         }
         return RemoveExact(folder, null);
