@@ -236,8 +236,8 @@ static class UninstallFileTree {
     /// DirectoryNotFoundException, and a total past long.MaxValue throws OverflowException.
     /// </summary>
     internal static long TreeBytes(string directory) {
-        using (Pins directoryTree = new Pins(), entries = new Pins()) {
-            if (!PinAncestors(Path.GetDirectoryName(directory), directoryTree)) { throw new DirectoryNotFoundException(); }
+        using (Pins ancestors = new Pins(), entries = new Pins()) {
+            if (!PinAncestors(Path.GetDirectoryName(directory), ancestors)) { throw new DirectoryNotFoundException(); }
             Preflight(directory, entries, false);
             long total = 0;
             foreach (Entry entry in entries.Entries) { if (!entry.Info.Directory) { total = checked(total + entry.Info.Bytes); } }

@@ -21,8 +21,8 @@ static partial class UninstallShortcuts {
     /// </summary>
     internal static string Target(UninstallFileTree.Entry entry) {
         byte[] bytes;
-        bool exists = false;
-        entry.Handle.DangerousAddRef(ref exists);
+        bool referenced = false;
+        entry.Handle.DangerousAddRef(ref referenced);
         try {
             using (SafeFileHandle view = new SafeFileHandle(entry.Handle.DangerousGetHandle(), false))
             using (FileStream source = new FileStream(view, FileAccess.Read)) {
@@ -38,7 +38,7 @@ static partial class UninstallShortcuts {
                 }
             }
         } finally {
-            if (exists) { entry.Handle.DangerousRelease(); }
+            if (referenced) { entry.Handle.DangerousRelease(); }
         }
         object link = new ShellLink();
         object stream = null;
@@ -136,16 +136,16 @@ static partial class UninstallShortcuts {
     /// miss deeper in is refused.
     /// </summary>
     internal static UninstallFileTree.Outcome Remove(UninstallScope scope) {
-        using (UninstallFileTree.Pins parents = new UninstallFileTree.Pins(), directories = new UninstallFileTree.Pins(), folders = new UninstallFileTree.Pins()) {
+        using (UninstallFileTree.Pins parents = new UninstallFileTree.Pins(), directories = new UninstallFileTree.Pins(), owned = new UninstallFileTree.Pins()) {
             try {
                 HashSet<string> visited = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 foreach (string folder in new string[] { scope.Desktop, scope.Programs }) {
                     if (!UninstallFileTree.PinAncestors(Path.GetDirectoryName(folder), parents)) { continue; }
                     int before = directories.Entries.Count;
-                    try { Preflight(scope, folder, directories, folders, visited); }
+                    try { Preflight(scope, folder, directories, owned, visited); }
                     catch (Win32Exception error) { if (UninstallFileTree.Missing(error) && directories.Entries.Count == before) { continue; } else { throw; } }
                 }
-                foreach (UninstallFileTree.Entry entry in folders.Entries) {
+                foreach (UninstallFileTree.Entry entry in owned.Entries) {
                     UninstallFileTree.Delete(entry);
                 }
                 return UninstallFileTree.Outcome.Removed;
