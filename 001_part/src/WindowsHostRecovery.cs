@@ -37,7 +37,7 @@ internal static class WindowsHostRecovery {
       var read = Exchange(pipe, request, response);
       // Observes a fault from a read abandoned by the timeout below, so it is not left as an
       // unobserved task exception.
-      read.ContinueWith(t => { var x = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
+      read.ContinueWith(t => { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
       // The read is not cancelled. A silent host counts as not safe, and the caller asks again
       // later.
       if (await Task.WhenAny(read, Task.Delay(1000)) != read) return false;
@@ -86,7 +86,7 @@ internal static class WindowsHostRecovery {
     if (!child.HasExited && requestClose != null) {
       try {
         var close = requestClose();
-        close.ContinueWith(t => { var x = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
+        close.ContinueWith(t => { var ignored = t.Exception; }, TaskContinuationOptions.OnlyOnFaulted);
       } catch { }
     }
     // Returns true only after a forced stop, and false when the host ended by itself.

@@ -198,29 +198,29 @@ internal static class WindowsOwnedProcesses {
     node = script = null;
     if (program == null) return false;
     try {
-      var first = Image(process);
-      var version = Path.GetDirectoryName(Path.GetDirectoryName(first));
+      var image = Image(process);
+      var version = Path.GetDirectoryName(Path.GetDirectoryName(image));
       var digest = Path.GetFileName(version);
-      if (!Regex.IsMatch(digest, "^[a-f0-9]{64}$") || !SamePath(Path.GetDirectoryName(version), Path.Combine(program, "versions")) || !SamePath(first, Path.Combine(version, "runtime", "node.exe"))) return false;
+      if (!Regex.IsMatch(digest, "^[a-f0-9]{64}$") || !SamePath(Path.GetDirectoryName(version), Path.Combine(program, "versions")) || !SamePath(image, Path.Combine(version, "runtime", "node.exe"))) return false;
       var candidateScript = Path.Combine(version, "app", "host", "v02-windows-desktop-cli.cjs");
       var inventory = Path.Combine(version, "development-components.json");
-      WindowsEntry.NoLinks(first);
+      WindowsEntry.NoLinks(image);
       WindowsEntry.NoLinks(candidateScript);
       WindowsEntry.NoLinks(inventory);
       // The inventory is capped at 512 KiB before it is hashed and parsed.
-      if (new FileInfo(inventory).Length > 524288 || WindowsEntry.Digest(inventory) != digest || !IsHost(process, first, candidateScript)) return false;
+      if (new FileInfo(inventory).Length > 524288 || WindowsEntry.Digest(inventory) != digest || !IsHost(process, image, candidateScript)) return false;
       var authority = WindowsEntry.Json.Deserialize<Dictionary<String, Object>>(File.ReadAllText(inventory, Encoding.UTF8));
       Boolean bundledNode = false, cli = false;
       // A missing "files" key or a wrongly typed entry throws and yields false; a path listed
       // twice takes its last entry.
       foreach (Object value in (IEnumerable)authority["files"]) {
         var file = (Dictionary<String, Object>)value;
-        var file_path = (String)file["path"];
-        if (file_path == "runtime/node.exe") bundledNode = WindowsEntry.Digest(first) == (String)file["sha256"];
-        if (file_path == "app/host/v02-windows-desktop-cli.cjs") cli = WindowsEntry.Digest(candidateScript) == (String)file["sha256"];
+        var path = (String)file["path"];
+        if (path == "runtime/node.exe") bundledNode = WindowsEntry.Digest(image) == (String)file["sha256"];
+        if (path == "app/host/v02-windows-desktop-cli.cjs") cli = WindowsEntry.Digest(candidateScript) == (String)file["sha256"];
       }
       if (!bundledNode || !cli) return false;
-      node = first;
+      node = image;
       script = candidateScript;
       return true;
     } catch {
