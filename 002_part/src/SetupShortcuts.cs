@@ -197,7 +197,7 @@ internal static partial class SetupShortcuts {
   ) {
     Object persistObject = null;
     try {
-      persistObject = new CLSID_ShellLink();
+      persistObject = new ShellLink();
       IShellLinkW link = (IShellLinkW)persistObject;
       link.SetPath(exe);
       link.SetWorkingDirectory(workingDirectory);
@@ -226,7 +226,7 @@ internal static partial class SetupShortcuts {
   ) {
     Object link = null;
     try {
-      link = new CLSID_ShellLink();
+      link = new ShellLink();
       ((IPersistFile)link).Load(file, 0);
       // 32768 characters covers the longest extended-length path plus its terminator.
       StringBuilder path = new StringBuilder(32768);
@@ -403,7 +403,7 @@ internal static partial class SetupShortcuts {
       unknown = SHCreateMemStream(bytes, (UInt32)bytes.Length);
       if (unknown == IntPtr.Zero) throw new OutOfMemoryException();
       streamObject = Marshal.GetObjectForIUnknown(unknown);
-      link = new CLSID_ShellLink();
+      link = new ShellLink();
       ((IPersistStream)link).Load((IStream)streamObject);
       IShellLinkW byval = (IShellLinkW)link;
       StringBuilder path = new StringBuilder(32768);
@@ -533,5 +533,5 @@ internal static partial class SetupShortcuts {
   /// </summary>
   [ComImport]
   [Guid("00021401-0000-0000-C000-000000000046")]
-  private class CLSID_ShellLink {}
+  private class ShellLink {}
 }
