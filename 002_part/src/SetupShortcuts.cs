@@ -405,22 +405,22 @@ internal static partial class SetupShortcuts {
       streamObject = Marshal.GetObjectForIUnknown(unknown);
       link = new ShellLink();
       ((IPersistStream)link).Load((IStream)streamObject);
-      IShellLinkW byval = (IShellLinkW)link;
+      IShellLinkW shortcut = (IShellLinkW)link;
       StringBuilder path = new StringBuilder(32768);
-      byval.GetPath(path, path.Capacity, IntPtr.Zero, 0x00000004);
+      shortcut.GetPath(path, path.Capacity, IntPtr.Zero, 0x00000004);
       StringBuilder arguments = new StringBuilder(32768);
-      byval.GetArguments(arguments, arguments.Capacity);
+      shortcut.GetArguments(arguments, arguments.Capacity);
       StringBuilder working = new StringBuilder(32768);
-      byval.GetWorkingDirectory(working, working.Capacity);
+      shortcut.GetWorkingDirectory(working, working.Capacity);
       StringBuilder icon = new StringBuilder(32768);
       Int32 iconIndex;
-      byval.GetIconLocation(icon, icon.Capacity, out iconIndex);
+      shortcut.GetIconLocation(icon, icon.Capacity, out iconIndex);
       StringBuilder description = new StringBuilder(32768);
-      byval.GetDescription(description, description.Capacity);
+      shortcut.GetDescription(description, description.Capacity);
       Int16 hotKey;
-      byval.GetHotkey(out hotKey);
+      shortcut.GetHotkey(out hotKey);
       Int32 show;
-      byval.GetShowCmd(out show);
+      shortcut.GetShowCmd(out show);
       // Unlike Targets, the raw path is compared without normalisation. Show command 1 is the
       // normal window state.
       return String.Equals(path.ToString(), exe, StringComparison.OrdinalIgnoreCase)
